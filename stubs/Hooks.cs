@@ -39,9 +39,12 @@ namespace On
         }
 
         /// <summary>Runs an empty body, for methods whose own body nothing observes.</summary>
-        internal static void Run<TOrig>(object self) where TOrig : Delegate
+        internal static void Run<TOrig>(object self) where TOrig : Delegate => Run(EmptyBody<TOrig>.Body, self);
+
+        /// <summary>The empty body of an orig_ type, made once.</summary>
+        static class EmptyBody<TOrig>
         {
-            Run(Expression.Lambda(typeof(TOrig), Expression.Empty(), Expression.Parameter(typeof(TOrig).GetMethod("Invoke").GetParameters()[0].ParameterType)).Compile(), self);
+            internal static readonly Delegate Body = Expression.Lambda(typeof(TOrig), Expression.Empty(), Expression.Parameter(typeof(TOrig).GetMethod("Invoke").GetParameters()[0].ParameterType)).Compile();
         }
 
         /// <summary>Makes, once per orig_ type, the function that turns a hook and the orig it wraps into a new orig.</summary>

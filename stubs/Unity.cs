@@ -323,7 +323,7 @@ namespace UnityEngine
                 }
                 Lifecycle.Call(component, "Start");
             }
-            foreach (Behaviour behaviour in GameObject.live.ToList().SelectMany(obj => obj.components).OfType<Behaviour>().ToList())
+            foreach (Behaviour behaviour in GameObject.live.SelectMany(obj => obj.components).OfType<Behaviour>().ToList())
             {
                 if (behaviour.started && behaviour.enabled && behaviour.gameObject.activeInHierarchy)
                 {

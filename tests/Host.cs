@@ -5,6 +5,7 @@ using System.Linq;
 using EntityStates.InfiniteTowerSafeWard;
 using Example;
 using RoR2;
+using RoR2.Navigation;
 using SimulacrumNormalStages;
 using UnityEngine;
 using Xunit;
@@ -68,6 +69,9 @@ namespace Tests
             StandIn.Step();
             return run.safeWardController.transform.position;
         }
+
+        /// <summary>True while the ground nodes behind that gate are active.</summary>
+        internal static bool GateOpen(int gate) => SceneInfo.instance.groundNodes.GetActiveNodesForHullMask(HullMask.Human).Any(node => SceneInfo.instance.groundNodes.nodes[node.nodeIndex].gateIndex == gate);
 
         internal static string[] Names<T>() where T : Component => Object.FindObjectsOfType<T>().Select(component => component.gameObject.name).ToArray();
     }

@@ -23,8 +23,6 @@ namespace Tests
 
         static string[] Cards(DirectorCardCategorySelection dccs, string category = null) => dccs.categories.Where(c => category == null || c.name == category).SelectMany(c => c.cards).Select(card => card.spawnCard.name).ToArray();
 
-        static bool GateOpen(int gate) => SceneInfo.instance.groundNodes.GetActiveNodesForHullMask(HullMask.Human).Any(node => SceneInfo.instance.groundNodes.nodes[node.nodeIndex].gateIndex == gate);
-
         static Vector3[] Interactables() => Object.FindObjectsOfType<ChestBehavior>(true).Concat<Component>(Object.FindObjectsOfType<MultiShopController>(true)).Select(c => c.transform.position).ToArray();
 
         [Fact]
@@ -119,15 +117,15 @@ namespace Tests
         {
             Host.Stage("soul1");
             StandIn.Step();
-            Assert.True(GateOpen(1) ^ GateOpen(2));
-            Assert.False(GateOpen(3));
+            Assert.True(Host.GateOpen(1) ^ Host.GateOpen(2));
+            Assert.False(Host.GateOpen(3));
             Assert.All(SceneInfo.instance.groundNodes.nodes.Where(node => (node.flags & (NodeFlags.NoCeiling | NodeFlags.NoCharacterSpawn)) == NodeFlags.NoCeiling),
                 node => Assert.True((node.flags & NodeFlags.TeleporterOK) != 0));
             GameObject setter = new GameObject("GateSetter");
             setter.SetActive(false);
-            setter.AddComponent<GateStateSetter>().gateToDisableWhenEnabled = GateOpen(1) ? "MainA" : "MainB";
+            setter.AddComponent<GateStateSetter>().gateToDisableWhenEnabled = Host.GateOpen(1) ? "MainA" : "MainB";
             setter.SetActive(true);
-            Assert.True(GateOpen(1) ^ GateOpen(2));
+            Assert.True(Host.GateOpen(1) ^ Host.GateOpen(2));
         }
 
         [Fact]

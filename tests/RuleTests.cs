@@ -44,7 +44,7 @@ namespace Tests
                 Assert.Equal(3, Object.FindObjectsOfType<ChestBehavior>(true).Length);
                 Assert.Contains("LemurianMaster", Host.Names<CharacterMaster>());
                 Assert.IsType<EntityState>(Object.FindObjectOfType<MoonBatteryMissionController>().GetComponent<EntityStateMachine>().state);
-                Assert.All(SceneInfo.instance.groundNodes.GetActiveNodesForHullMask(HullMask.Human), node => Assert.Equal(0, SceneInfo.instance.groundNodes.nodes[node.nodeIndex].gateIndex));
+                Assert.False(Host.GateOpen(1) || Host.GateOpen(2) || Host.GateOpen(3));
                 Assert.Equal(1, Object.FindObjectOfType<SceneDirector>().onPopulateCreditMultiplier);
             }
             InfiniteTowerRun run = Host.Stage("itgolemplains");
@@ -80,7 +80,7 @@ namespace Tests
             Assert.Equal(100, nodes.Count(node => (node.flags & NodeFlags.NoShrineSpawn) != 0));
             Host.Stage("meridian");
             StandIn.Step();
-            Assert.All(SceneInfo.instance.groundNodes.GetActiveNodesForHullMask(HullMask.Human), node => Assert.Equal(0, SceneInfo.instance.groundNodes.nodes[node.nodeIndex].gateIndex));
+            Assert.False(Host.GateOpen(1) || Host.GateOpen(2) || Host.GateOpen(3));
         }
 
         [Fact]
