@@ -23,7 +23,7 @@ public static class SpecialStageChampions
     /// <summary>
     /// Keyed by scene name; each pair adds at most one champion.
     /// </summary>
-    private static readonly Dictionary<string, (string champion, string? champion2)[]> StageChampions = new()
+    private static readonly Dictionary<string, (string champion, string? fallback)[]> StageChampions = new()
     {
         { "moon", [(Grandparent, null), (XiConstruct, null)] },
         { "moon2", [(Grandparent, null), (XiConstruct, null)] },
@@ -53,7 +53,7 @@ public static class SpecialStageChampions
         replacement = null;
         if (!SpecialStages.Enabled || Run.instance is not InfiniteTowerRun || spawnCard == null)
             return false;
-        if (!StageReplacements.TryGetValue(stage, out var stageReplacementsList) || !stageReplacementsList.TryGetValue(spawnCard.name, out var replacementAddress))
+        if (!StageReplacements.TryGetValue(stage, out var stageReplacements) || !stageReplacements.TryGetValue(spawnCard.name, out var replacementAddress))
             return false;
         // Loads synchronously; a failed load yields no replacement.
         replacement = Addressables.LoadAssetAsync<CharacterSpawnCard>(replacementAddress).WaitForCompletion();
@@ -131,24 +131,24 @@ public static class SpecialStageChampions
         // Stages without a Champions category get one with weight 2.
         if (categoryIndex < 0)
             categoryIndex = categories.AddCategory("Champions", 2f);
-        var card_names = new List<string>();
-        foreach ((var a, var b) in championsEntry)
+        var cardNames = new List<string>();
+        foreach ((var champion, var fallback) in championsEntry)
         {
-            var card = Card(a);
+            var card = Card(champion);
             // The second card of a pair is tried only when the first fails to load or is
             // unavailable; a null second card means the pair adds nothing.
             if (card == null || !card.IsAvailable())
-                card = b == null ? null : Card(b);
+                card = fallback == null ? null : Card(fallback);
             // A champion already in the category is skipped, so it is not listed twice with
             // doubled weight.
             if (card == null || !card.IsAvailable() || categories.categories[categoryIndex].cards.Any(other => other.GetSpawnCard() == card.spawnCard))
                 continue;
             categories.AddCard(categoryIndex, card);
-            card_names.Add(card.spawnCard.name);
+            cardNames.Add(card.spawnCard.name);
         }
         self.monsterSelection = categories.GenerateDirectorCardWeightedSelection();
-        if (card_names.Count > 0)
-            Log.LogInfo($"Champions added on {self.gameObject.scene.name}: {string.Join(", ", card_names)}.");
+        if (cardNames.Count > 0)
+            Log.LogInfo($"Champions added on {self.gameObject.scene.name}: {string.Join(", ", cardNames)}.");
     }
 
     /// <summary>
