@@ -656,8 +656,8 @@ namespace SimulacrumNormalStages {
             // dropped from the set.
             List<string> mainGates = openGates.Where(gate => Regex.IsMatch(gate, "^Main[A-Z]$")).OrderBy(gate => gate).ToList();
             if (mainGates.Count > 1) {
-                string track = mainGates[run.safeWardRng.RangeInt(0, mainGates.Count)];
-                openGates.ExceptWith(mainGates.Where(gate => gate != track));
+                string keptMainGate = mainGates[run.safeWardRng.RangeInt(0, mainGates.Count)];
+                openGates.ExceptWith(mainGates.Where(gate => gate != keptMainGate));
             }
             // openedGates is read again by IdleBossFights, and gatesSetFor makes the UpdateGates
             // hook skip later changes, but only while this SceneInfo is current. A new stage
@@ -682,7 +682,7 @@ namespace SimulacrumNormalStages {
                 // gives 100 and 40 nodes gives 20. The Min on the next line caps it at the node
                 // count, so a 12-node graph needs all 12 nodes free of the flag.
                 int plenty = Mathf.Max(20, nodes.Length / 4);
-                bool stayAway = InteractablesAroundSafeWard.ContainsKey(SceneCatalog.mostRecentSceneDef.cachedName);
+                bool aroundSafeWard = InteractablesAroundSafeWard.ContainsKey(SceneCatalog.mostRecentSceneDef.cachedName);
                 NodeFlags[] flags = { NodeFlags.NoCharacterSpawn, NodeFlags.NoChestSpawn, NodeFlags.NoShrineSpawn };
                 for (int i = 0; i < flags.Length; i++) {
                     NodeFlags flag = flags[i];
@@ -690,7 +690,7 @@ namespace SimulacrumNormalStages {
                     // shrine blocks on the ground are always cleared. Every other flag is cleared
                     // only when too few nodes are free of it, and then it is cleared from every
                     // node at once.
-                    if ((stayAway && graphType == MapNodeGroup.GraphType.Ground && flag != NodeFlags.NoCharacterSpawn)
+                    if ((aroundSafeWard && graphType == MapNodeGroup.GraphType.Ground && flag != NodeFlags.NoCharacterSpawn)
                         || nodes.Count(node => (node.flags & flag) == 0) < Mathf.Min(plenty, nodes.Length)) {
                         for (int j = 0; j < nodes.Length; j++) {
                             // Node is a struct, but nodes is the graph's own array, so writing
@@ -702,7 +702,7 @@ namespace SimulacrumNormalStages {
                 }
                 if (graphType == MapNodeGroup.GraphType.Ground) {
                     // This counts the places before any change, only for the log line.
-                    int required = nodes.Count(node => (node.flags & NodeFlags.TeleporterOK) != 0);
+                    int wardPlacesBefore = nodes.Count(node => (node.flags & NodeFlags.TeleporterOK) != 0);
                     for (int i = 0; i < nodes.Length; i++) {
                         // Nodes with open sky above them where characters may spawn also become
                         // places for the safe ward.
@@ -722,7 +722,7 @@ namespace SimulacrumNormalStages {
                             }
                         }
                     }
-                    changes.Add($"safe ward places {required} -> {nodes.Count(node => (node.flags & NodeFlags.TeleporterOK) != 0)}");
+                    changes.Add($"safe ward places {wardPlacesBefore} -> {nodes.Count(node => (node.flags & NodeFlags.TeleporterOK) != 0)}");
                 }
             }
             if (changes.Count > 0) {
@@ -861,10 +861,10 @@ namespace SimulacrumNormalStages {
             }
             // The state is only created to read its travel settings and is never entered.
             Travelling travelling = (Travelling)EntityStateCatalog.InstantiateState(typeof(Travelling));
-            float moveTime = BepConfig.SafeWardMaxTravelTime.Value;
+            float maxTravelTime = BepConfig.SafeWardMaxTravelTime.Value;
             // The greatest distance is time × speed, so 30 s at 5 m/s gives 150 m. A time of zero
             // or less means no limit, and the search range is capped at 1000 further down.
-            float maxDistance = moveTime > 0 && travelling.travelSpeed > 0 ? moveTime * travelling.travelSpeed : float.MaxValue;
+            float maxDistance = maxTravelTime > 0 && travelling.travelSpeed > 0 ? maxTravelTime * travelling.travelSpeed : float.MaxValue;
             Xoroshiro128Plus rng = run.safeWardRng;
             Path path = new Path(graph);
             // This tries at most 10 starts with 30 ends each, which is up to 300 path
