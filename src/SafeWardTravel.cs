@@ -33,10 +33,9 @@ namespace SimulacrumNormalStages
             float maxTravelTime = BepConfig.SafeWardMaxTravelTime.Value;
             if (NetworkServer.active && self.potentialEndNodes != null && self.groundNodeGraph != null)
             {
-                var graph = self.groundNodeGraph;
                 // Filtering runs whenever the server has both node lists, even with the feature
                 // disabled. The planned node is added afterwards, so it bypasses the filter.
-                self.potentialEndNodes.RemoveAll(node => !SpecialStages.IsAllowedWardDestination(graph, node));
+                self.potentialEndNodes.RemoveAll(node => !SpecialStages.IsAllowedWardDestination(self.groundNodeGraph, node));
 
                 if (SpecialStages.TakePlannedDestination(out NodeGraph.NodeIndex plannedNode))
                 {

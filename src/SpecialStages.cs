@@ -531,7 +531,7 @@ namespace SimulacrumNormalStages {
             // Only active objects are searched, except for geodes, which are found even while
             // inactive. One object can carry several of these components, so the set keeps each
             // object once.
-            foreach (Component component in ((Component[]) Object.FindObjectsOfType<PurchaseInteraction>())
+            foreach (Component component in Object.FindObjectsOfType<PurchaseInteraction>()
                 .Concat<Component>(Object.FindObjectsOfType<GenericInteraction>())
                 .Concat(Object.FindObjectsOfType<SceneExitController>())
                 .Concat(Object.FindObjectsOfType<MultiShopController>())
@@ -601,7 +601,7 @@ namespace SimulacrumNormalStages {
             if (region == null) {
                 return "the whole stage";
             }
-            Vector3? ward = Run.instance is InfiniteTowerRun run && run.safeWardController != null ? (Vector3?)run.safeWardController.transform.position : null;
+            Vector3? ward = Run.instance is InfiniteTowerRun run && run.safeWardController != null ? run.safeWardController.transform.position : null;
             return $"a region with {regionNodes.Count} ground nodes and {regionWardNodes.Count} places for the safe ward" + (ward != null ? $", safe ward at {ward.Value} {(region(ward.Value) ? "inside" : "OUTSIDE")}" : "");
         }
 
@@ -806,7 +806,6 @@ namespace SimulacrumNormalStages {
             if (nodeGraph == null) {
                 return;
             }
-            Xoroshiro128Plus rng = run.safeWardRng;
             switch (SceneCatalog.mostRecentSceneDef.cachedName) {
                 case "moon":
                     // Moon: within 550 on the floor from (1400, 250) and below a height of 450.
@@ -817,7 +816,7 @@ namespace SimulacrumNormalStages {
                     region = position => Horizontal(position, Vector3.zero) <= 500 && position.y < 300;
                     break;
                 case "solutionalhaunt":
-                    region = SolutionalHauntRegion(rng);
+                    region = SolutionalHauntRegion(run.safeWardRng);
                     break;
             }
             if (region == null) {
