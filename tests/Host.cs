@@ -73,6 +73,18 @@ namespace Tests
         /// <summary>True while the ground nodes behind that gate are active.</summary>
         internal static bool GateOpen(int gate) => SceneInfo.instance.groundNodes.GetActiveNodesForHullMask(HullMask.Human).Any(node => SceneInfo.instance.groundNodes.nodes[node.nodeIndex].gateIndex == gate);
 
+        /// <summary>The state machine of the stage's mission.</summary>
+        internal static EntityStateMachine Mission => Object.FindObjectOfType<MoonBatteryMissionController>().GetComponent<EntityStateMachine>();
+
+        /// <summary>Solutionalhaunt's references with its two side doors, shut.</summary>
+        internal static SolutionalHauntReferences SideDoors()
+        {
+            SolutionalHauntReferences references = Game.Placed("References", Vector3.zero, typeof(SolutionalHauntReferences)).GetComponent<SolutionalHauntReferences>();
+            references.SideDoor1 = Game.Placed("SideDoor1", Vector3.zero, typeof(Door)).GetComponent<Door>();
+            references.SideDoor2 = Game.Placed("SideDoor2", Vector3.zero, typeof(Door)).GetComponent<Door>();
+            return references;
+        }
+
         internal static string[] Names<T>() where T : Component => Object.FindObjectsOfType<T>().Select(component => component.gameObject.name).ToArray();
     }
 }

@@ -19,8 +19,6 @@ namespace Tests
     /// </summary>
     public class JobTests
     {
-        static EntityStateMachine Mission => Object.FindObjectOfType<MoonBatteryMissionController>().GetComponent<EntityStateMachine>();
-
         static string[] Cards(DirectorCardCategorySelection dccs, string category = null) => dccs.categories.Where(c => category == null || c.name == category).SelectMany(c => c.cards).Select(card => card.spawnCard.name).ToArray();
 
         static Vector3[] Interactables() => Object.FindObjectsOfType<ChestBehavior>(true).Concat<Component>(Object.FindObjectsOfType<MultiShopController>(true)).Select(c => c.transform.position).ToArray();
@@ -154,20 +152,18 @@ namespace Tests
             stageEncounter.BeginEncounter();
             waveEncounter.BeginEncounter();
             Assert.Equal(new[] { waveEncounter }, Host.Begun);
-            Assert.IsType<Idle>(Mission.state);
+            Assert.IsType<Idle>(Host.Mission.state);
             Assert.False(trigger.enabled);
             Host.Stage("golemplains");
             StandIn.Step();
-            Assert.IsType<EntityState>(Mission.state);
+            Assert.IsType<EntityState>(Host.Mission.state);
         }
 
         [Fact]
         public void OnSolutionalHauntTheFightStaysInTheChosenEntrances()
         {
             InfiniteTowerRun run = Host.Stage("solutionalhaunt");
-            SolutionalHauntReferences references = Game.Placed("References", Vector3.zero, typeof(SolutionalHauntReferences)).GetComponent<SolutionalHauntReferences>();
-            references.SideDoor1 = Game.Placed("SideDoor1", Vector3.zero, typeof(Door)).GetComponent<Door>();
-            references.SideDoor2 = Game.Placed("SideDoor2", Vector3.zero, typeof(Door)).GetComponent<Door>();
+            SolutionalHauntReferences references = Host.SideDoors();
             StandIn.Step();
             NodeGraph ground = SceneInfo.instance.groundNodes;
             bool Inside(Vector3 position) => SpecialStages.IsAllowedWardDestination(ground, new NodeGraph.NodeIndex(System.Array.FindIndex(ground.nodes, node => node.position.Equals(position))));

@@ -43,7 +43,7 @@ namespace Tests
             {
                 Assert.Equal(3, Object.FindObjectsOfType<ChestBehavior>(true).Length);
                 Assert.Contains("LemurianMaster", Host.Names<CharacterMaster>());
-                Assert.IsType<EntityState>(Object.FindObjectOfType<MoonBatteryMissionController>().GetComponent<EntityStateMachine>().state);
+                Assert.IsType<EntityState>(Host.Mission.state);
                 Assert.False(Host.GateOpen(1) || Host.GateOpen(2) || Host.GateOpen(3));
                 Assert.Equal(1, Object.FindObjectOfType<SceneDirector>().onPopulateCreditMultiplier);
             }
@@ -121,9 +121,7 @@ namespace Tests
             for (ulong seed = 1; seed <= 8; seed++)
             {
                 Host.Stage("solutionalhaunt", seed);
-                SolutionalHauntReferences references = Game.Placed("References", Vector3.zero, typeof(SolutionalHauntReferences)).GetComponent<SolutionalHauntReferences>();
-                references.SideDoor1 = Game.Placed("SideDoor1", Vector3.zero, typeof(Door)).GetComponent<Door>();
-                references.SideDoor2 = Game.Placed("SideDoor2", Vector3.zero, typeof(Door)).GetComponent<Door>();
+                SolutionalHauntReferences references = Host.SideDoors();
                 NodeGraph ground = SceneInfo.instance.groundNodes;
                 ground.nodes = ground.nodes.Append(new NodeGraph.Node { position = mainArena }).ToArray();
                 StandIn.Step();
